@@ -315,7 +315,7 @@ namespace ChromeWrapper
             }
             path = path.Trim();
             errorLog("\tfindJava: out");
-            return path == "" ? "" : "\"" + path + "\"";
+            return path;
         }
 
         static string executeJavaCmd(string input)
@@ -347,7 +347,7 @@ namespace ChromeWrapper
 
                     // Creamos el proceso para autosacarnos de la ejecución si se quedará bloqueado, ya que el proceso debe ejecutarse y terminar con el método ExitProcess del launcher
                     proceso = new Process();
-                    proceso.StartInfo.FileName = java.Trim('"');
+                    proceso.StartInfo.FileName = java;
                     proceso.StartInfo.Arguments = string.Format("{0}", javaParams);
                     proceso.StartInfo.UseShellExecute = false;
                     proceso.StartInfo.RedirectStandardOutput = true;
