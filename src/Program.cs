@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Xml; // XmlReader, XmlWriter, XmlDocument, etc
 using System.Net;
+using System.Text.RegularExpressions;
 
 
 /*
@@ -62,11 +63,12 @@ namespace ChromeWrapper
             stdin.Read(bytes, 0, 4);
             length = System.BitConverter.ToInt32(bytes, 0);
 
-            string input = "";
+            byte[] message = new byte[length];
             for (int i = 0; i < length; i++)
             {
-                input += (char)stdin.ReadByte();
+                message[i] = (byte)stdin.ReadByte();
             }
+            string input = System.Text.Encoding.UTF8.GetString(message);
             errorLog("OpenStandardStreamIn: out");
             return input;
         }
@@ -78,13 +80,14 @@ namespace ChromeWrapper
         private static void OpenStandardStreamOut(String stringData)
         {
             string data = stringData;
-            int dataLength = data.Length;
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
+            int dataLength = bytes.Length;
             Stream stdout = Console.OpenStandardOutput();
             stdout.WriteByte((byte)((dataLength >> 0) & 0xFF));
             stdout.WriteByte((byte)((dataLength >> 8) & 0xFF));
             stdout.WriteByte((byte)((dataLength >> 16) & 0xFF));
             stdout.WriteByte((byte)((dataLength >> 24) & 0xFF));
-            Console.Write(data);
+            stdout.Write(bytes, 0, bytes.Length);
         }
         #endregion
 
@@ -145,6 +148,7 @@ namespace ChromeWrapper
         {
             errorLog("\tDownloadApplet: ini ");
             string jarFile = "";
+            string mainJar = rapplet;
             try
             {
 
@@ -201,7 +205,7 @@ namespace ChromeWrapper
                             }
                             else
                             {
-                                rapplet = jarFile;
+                                mainJar = jarFile;
                             }
                             errorLog("\tDownloadApplet: jar " + jarFile);
                         }
@@ -211,7 +215,7 @@ namespace ChromeWrapper
                     errorLog("\tDownloadApplet: Downloading jars");
                     // Eliminamos los JAR en la ruta (pudiera ser que se actualizara alguna libreria, por lo que tendriamos dos, el nuevo y el anterior
                     File.Delete(localPath + rapplet);
-                    myWebClient.DownloadFile(appletURL + rapplet, localPath + rapplet); // rapplet.jar main class
+                    myWebClient.DownloadFile(appletURL + mainJar, localPath + rapplet); // rapplet.jar main class
 
                     appletURLDownload = appletURL + "lib/";
                     foreach (var item in jars)
@@ -224,6 +228,7 @@ namespace ChromeWrapper
             catch (Exception err)
             {
                 errorLog("\tDownloadApplet: Exception " + err.Message);
+                File.Delete(localPath + jnlp); // sin el jnlp, la siguiente ejecución vuelve a descargar los jars
                 return 0;
             }
             errorLog("\tDownloadApplet: out");
@@ -325,7 +330,7 @@ namespace ChromeWrapper
             // Preparamos el comando que acompaña al executable 
             // para pasarle el nombre, lo que le llega por la entrada standard que es el comando en formato json
             // el puerto y true o false si no hay applet de Castellano
-            string javaParams = " -cp \"" + localPath + rapplet + "\" " + wrapperClass + " " + input ;
+            string javaParams = " -cp \"" + localPath + rapplet + "\" " + wrapperClass + " \"" + Regex.Replace(input, @"(\\*)""", @"$1$1\""") + "\""; // el json va entre comillas como un solo argumento
 
             // Preparamos las variables para controlar el momento en el que acaba el proceso
             Process proceso;
@@ -519,13 +524,16 @@ namespace ChromeWrapper
                     errorLog("Main: get AppletUrl");
                     string[] splittedPostmessage = input.Split(new[] { "appletURL" }, StringSplitOptions.None);
                     string[] splittedappleturl = splittedPostmessage[splittedPostmessage.Length - 1].Split(new[] { "http" }, StringSplitOptions.None);
-                    string appleturl = "http" + splittedappleturl[1];
+                    string appleturl = splittedappleturl.Length > 1 ? "http" + splittedappleturl[1] : ""; // sin url no hay applet que descargar
                     string appletUrl = appleturl.Split(new[] { "\"" }, StringSplitOptions.None)[0]  ; // puede llegar trailing characters
 
                     // Lanza la funcion que descarga el applet y parsea el xml jnlp
 
                     errorLog("Main: Download Applet");
-                    DownloadApplet(appletUrl);
+                    if (appletUrl.Length > 0)
+                    {
+                        DownloadApplet(appletUrl);
+                    }
 
                     // Ejecución del jar con la entrada standard mencionada anteriormente
                     errorLog("Main: execute Java");

@@ -59,6 +59,7 @@ sealed class Host : IDisposable
         psi.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.Environment["ProgramFiles"] = ProgramFiles;
         psi.Environment["http_proxy"] = $"http://127.0.0.1:{Port}/";
+        psi.Environment["LC_ALL"] = "C.UTF-8"; // java writes its JSON line in UTF-8
         using var mono = Process.Start(psi)!;
         var bytes = Encoding.UTF8.GetBytes(message);
         mono.StandardInput.BaseStream.Write(BitConverter.GetBytes(bytes.Length));

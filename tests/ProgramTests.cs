@@ -6,7 +6,7 @@ public class ProgramTests
 {
     const string GetVersion = "{\"getVersion\":true}";
 
-    static string Applet(string url) => "{\"appletURL\":\"" + url + "\",\"command\":\"sign\"}";
+    static string Applet(string url) => "{\"appletURL\":\"" + url + "\", \"command\":\"firmá\"}";
 
     [Fact]
     public void GetVersion_RepliesVersion22()
@@ -40,18 +40,24 @@ public class ProgramTests
     public void AppletCommand_RepliesWithTheWrappersJson_AndLeavesTheApplet()
     {
         using var host = new Host();
-        var (_, json) = host.Run(Applet(host.AppletUrl));
-        Assert.Equal("{\"message\":\"ok\",\"input\":\"{appletURL:" + host.AppletUrl + ",command:sign}\"}", json);
+        var (length, json) = host.Run(Applet(host.AppletUrl));
+        Assert.Equal("{\"message\":\"ok\",\"input\":\"" + Applet(host.AppletUrl).Replace("\"", "\\\"") + "\"}", json);
+        Assert.Equal(System.Text.Encoding.UTF8.GetByteCount(json), length);
         Assert.True(File.Exists(host.PathOf("rapplet.jnlp")));
         Assert.True(File.Exists(host.PathOf("rapplet.jar")));
         Assert.True(File.Exists(host.PathOf("lib/wrapper-lib.jar")));
     }
 
     [Fact]
-    public void AppletJars_AreDownloadedAgainOnlyWhenTheJnlpChanges()
+    public void AppletJars_AreDownloadedAgainOnlyWhenTheJnlpChangesOrTheirDownloadFailed()
     {
         using var host = new Host();
         var libJar = host.PathOf("lib/wrapper-lib.jar");
+        var jnlp = Path.Combine(host.Www, "rapplet/rapplet.jnlp");
+        // the site's main jar has a name of its own, and isn't served at the first start
+        File.WriteAllText(jnlp, File.ReadAllText(jnlp).Replace("\"rapplet.jar\"", "\"applet.jar\""));
+        Assert.Contains("invalid_response", host.Run(Applet(host.AppletUrl)).Json);
+        File.Move(Path.Combine(host.Www, "rapplet/rapplet.jar"), Path.Combine(host.Www, "rapplet/applet.jar"));
         host.Run(Applet(host.AppletUrl));
         File.Delete(libJar);
 
@@ -59,18 +65,22 @@ public class ProgramTests
         Assert.StartsWith("{\"message\":\"ok\"", json);
         Assert.False(File.Exists(libJar));
 
-        File.AppendAllText(Path.Combine(host.Www, "rapplet/rapplet.jnlp"), "<!-- changed -->\n");
+        File.AppendAllText(jnlp, "<!-- changed -->\n");
         host.Run(Applet(host.AppletUrl));
         Assert.True(File.Exists(libJar));
     }
 
     [Fact]
-    public void NoJava_RepliesJavaNotFound()
+    public void NoJava_RepliesJavaNotFound_AndAnEmptyJavaFolderLeadsOnToCorretto()
     {
         using var host = new Host();
-        host.ProgramFiles = host.Www;
+        var java = Path.Combine(host.ProgramFiles, "Java/bin/java.exe");
+        host.ProgramFiles = Directory.CreateDirectory(Path.Combine(host.Www, "Java")).Parent!.FullName;
         var (_, json) = host.Run(Applet(host.AppletUrl));
         Assert.Equal("{\"error\":{\"error\":\"java_not_found\"}, \"message\":\"error\"}", json);
+
+        File.Copy(java, Path.Combine(Directory.CreateDirectory(Path.Combine(host.Www, "Amazon Corretto/bin")).FullName, "java.exe"));
+        Assert.StartsWith("{\"message\":\"ok\"", host.Run(Applet(host.AppletUrl)).Json);
     }
 
     [Fact]
