@@ -60,7 +60,7 @@ namespace ChromeWrapper
             Stream stdin = Console.OpenStandardInput();
             int length = 0;
             byte[] bytes = new byte[4];
-            stdin.Read(bytes, 0, 4);
+            stdin.Read(bytes, 0, bytes.Length);
             length = System.BitConverter.ToInt32(bytes, 0);
 
             byte[] message = new byte[length];
@@ -79,8 +79,7 @@ namespace ChromeWrapper
         /// </summary>
         private static void OpenStandardStreamOut(String stringData)
         {
-            string data = stringData;
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(stringData);
             int dataLength = bytes.Length;
             Stream stdout = Console.OpenStandardOutput();
             stdout.WriteByte((byte)((dataLength >> 0) & 0xFF));
@@ -353,7 +352,7 @@ namespace ChromeWrapper
                     // Creamos el proceso para autosacarnos de la ejecución si se quedará bloqueado, ya que el proceso debe ejecutarse y terminar con el método ExitProcess del launcher
                     proceso = new Process();
                     proceso.StartInfo.FileName = java;
-                    proceso.StartInfo.Arguments = string.Format("{0}", javaParams);
+                    proceso.StartInfo.Arguments = javaParams;
                     proceso.StartInfo.UseShellExecute = false;
                     proceso.StartInfo.RedirectStandardOutput = true;
                     proceso.OutputDataReceived += new DataReceivedEventHandler(NetOutputDataHandler); //this needed to capture the output of the shell
@@ -370,7 +369,7 @@ namespace ChromeWrapper
                     errorLog("\texecuteJavaCmd: output: " + netOutput);
                     proceso.Close();
 
-                    return netOutput.ToString(); 
+                    return netOutput; 
                 }
                 catch (System.Exception ex)
                 {
@@ -419,7 +418,7 @@ namespace ChromeWrapper
             try
             {
                 errorLog("\tautoUpdate: delete "+ localPath + remoteversion);
-                File.Delete((localPath + remoteversion));
+                File.Delete(localPath + remoteversion);
                 WebClient myWebClient = new WebClient();
                 errorLog("\tautoUpdate: Download remoteversion " + hostInstallerUrl + remoteversion);
                 myWebClient.DownloadFile(hostInstallerUrl + remoteversion, localPath + remoteversion);
