@@ -36,7 +36,7 @@ namespace ChromeWrapper
         
         private static string hostInstallerUrl = "http://www.updates.example/instalador/"; //PRODUCCION
         private static string installer = "HostInstallerSilent.exe";
-        private static string remoteversion = "HostVersion.txt";
+        private static string remoteVersionFile = "HostVersion.txt";
         private static string jnlp = "rapplet.jnlp";
         private static string rapplet = "rapplet.jar";
         private static string wrapperClass = "com.welnenia.ra.chrome.Wrapper";
@@ -270,26 +270,26 @@ namespace ChromeWrapper
             errorLog("\tfindJava: " + cmd);
             try
             {
-                string path1 = programFiles + "/" + type;
-                errorLog("\tfindJava: searching in " + path1);
+                string searchFolder = programFiles + "/" + type;
+                errorLog("\tfindJava: searching in " + searchFolder);
                 ProcessStartInfo psi;
                 psi = new ProcessStartInfo("cmd", "/c " + cmd)
                 {
-                    WorkingDirectory = path1,
+                    WorkingDirectory = searchFolder,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     WindowStyle = ProcessWindowStyle.Normal,
                     UseShellExecute = false
                 };
-                Process java = Process.Start(psi);
+                Process proceso = Process.Start(psi);
 
-                using (System.IO.StreamReader sr = java.StandardOutput)
+                using (System.IO.StreamReader sr = proceso.StandardOutput)
                 {
                     output = sr.ReadToEnd();
                     errorLog("\tfindJava: " + output );
                 }
 
-                using (StreamReader err = java.StandardError)
+                using (StreamReader err = proceso.StandardError)
                 {
                     string errOut = err.ReadToEnd();
                     errorLog("\tfindJava: error:" + errOut);
@@ -310,7 +310,7 @@ namespace ChromeWrapper
                 }
                 errorLog("\tfindJava: " + path);
 
-                java.Close();
+                proceso.Close();
             }
             catch (Exception err)
             {
@@ -417,13 +417,13 @@ namespace ChromeWrapper
             errorLog("\tautoUpdate: ini");
             try
             {
-                errorLog("\tautoUpdate: delete "+ localPath + remoteversion);
-                File.Delete(localPath + remoteversion);
+                errorLog("\tautoUpdate: delete "+ localPath + remoteVersionFile);
+                File.Delete(localPath + remoteVersionFile);
                 WebClient myWebClient = new WebClient();
-                errorLog("\tautoUpdate: Download remoteversion " + hostInstallerUrl + remoteversion);
-                myWebClient.DownloadFile(hostInstallerUrl + remoteversion, localPath + remoteversion);
+                errorLog("\tautoUpdate: Download remoteVersionFile " + hostInstallerUrl + remoteVersionFile);
+                myWebClient.DownloadFile(hostInstallerUrl + remoteVersionFile, localPath + remoteVersionFile);
 
-                int remoteVersion = Convert.ToInt32(File.ReadAllLines(localPath + remoteversion)[0]);
+                int remoteVersion = Convert.ToInt32(File.ReadAllLines(localPath + remoteVersionFile)[0]);
                 errorLog("\tautoUpdate: compare versions  " + remoteVersion + ">" + version);
                 if (remoteVersion > version)
                 {
@@ -523,8 +523,8 @@ namespace ChromeWrapper
                     errorLog("Main: get AppletUrl");
                     string[] splittedPostmessage = input.Split(new[] { "appletURL" }, StringSplitOptions.None);
                     string[] splittedappleturl = splittedPostmessage[splittedPostmessage.Length - 1].Split(new[] { "http" }, StringSplitOptions.None);
-                    string appleturl = splittedappleturl.Length > 1 ? "http" + splittedappleturl[1] : ""; // sin url no hay applet que descargar
-                    string appletUrl = appleturl.Split(new[] { "\"" }, StringSplitOptions.None)[0]  ; // puede llegar trailing characters
+                    string appletUrlWithTrailing = splittedappleturl.Length > 1 ? "http" + splittedappleturl[1] : ""; // sin url no hay applet que descargar
+                    string appletUrl = appletUrlWithTrailing.Split(new[] { "\"" }, StringSplitOptions.None)[0]  ; // puede llegar trailing characters
 
                     // Lanza la funcion que descarga el applet y parsea el xml jnlp
 
